@@ -24,7 +24,8 @@ namespace SikiRaku
         public enum Edition
         {
             Free,
-            Payed
+            Payed,
+            Trial
         }
 
         public const EnvType envType = EnvType.Win32;

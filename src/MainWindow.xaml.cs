@@ -976,7 +976,7 @@ namespace SikiRaku
                     _funcSel.ClearFunctions();
                     _funcSel.Activate();
                     if (_funcSel.Mode == FunctionSelector.fsMode.Recent) _funcSel.DispReacentFunctions();
-                    else if (_funcSel.Mode == FunctionSelector.fsMode.Abc) _funcSel.DispFunctions();
+                    else if (_funcSel.Mode == FunctionSelector.fsMode.Directory) _funcSel.DispFunctions();
                     return;
                 }
                 _funcSel.Visibility = Visibility.Hidden;
@@ -1001,7 +1001,7 @@ namespace SikiRaku
                 sb.Begin();
 
                 if (_funcSel.Mode == FunctionSelector.fsMode.Recent) _funcSel.DispReacentFunctions();
-                else if (_funcSel.Mode == FunctionSelector.fsMode.Abc) _funcSel.DispFunctions();
+                else if (_funcSel.Mode == FunctionSelector.fsMode.Directory) _funcSel.DispFunctions();
             }
         }
     }
