@@ -211,7 +211,7 @@ namespace SikiRaku
             {
                 oBox j = (oBox)o;
 
-                if (j.mType == mType.Direct)
+                if (j.mType == mType.Line)
                 {
                     if (j.Children.Count > 0)
                     {

@@ -489,7 +489,7 @@ namespace SikiRaku
                     }
 
                     #region *** Row ***
-                    if (ob.mType == mType.Row)
+                    if (ob.mType == mType.Line)
                     {
                         GetChildFormula(ob.baseFormula, xP, xDoc);
                     }

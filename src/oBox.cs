@@ -207,7 +207,7 @@ namespace SikiRaku
             bracket_open = new Polyline();
             bracket_close = new Polyline();
 
-            if (t == mType.Unset)
+            if (t == mType.Unset || t == mType.Line)
             {
                 this.baseFormula.Margin = new Thickness(0, 0, 0, 0);
                 this.Children.Add(this.baseFormula);
