@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows;
 
 namespace SikiRaku {
@@ -180,6 +181,20 @@ namespace SikiRaku {
                 }
             }
             return c;
+        }
+
+        /// <summary>
+        /// Draws a copy of this formula on white into a bitmap of its natural size at 96 dpi.
+        /// </summary>
+        public RenderTargetBitmap DrawCopy() {
+            iBox c = Clone();
+            c.Background = Brushes.White;
+            c.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            c.Arrange(new Rect(c.DesiredSize));
+            RenderTargetBitmap bmp = new RenderTargetBitmap(Math.Max(1, (int)Math.Ceiling(c.DesiredSize.Width)),
+                Math.Max(1, (int)Math.Ceiling(c.DesiredSize.Height)), 96, 96, PixelFormats.Pbgra32);
+            bmp.Render(c);
+            return bmp;
         }
 
         Thickness roleMargin;
