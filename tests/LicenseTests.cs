@@ -1,0 +1,34 @@
+using System.Runtime.CompilerServices;
+using SikiRaku;
+using Xunit;
+
+namespace SikiRaku.Tests
+{
+    public class LicenseTests
+    {
+        /// <summary>A view model without its window, with the licence parts set as the program sets them.</summary>
+        internal static MainWindow_vm NewVm()
+        {
+            var vm = (MainWindow_vm)RuntimeHelpers.GetUninitializedObject(typeof(MainWindow_vm));
+            vm.lic = new License(vm);
+            vm.aName = "SikiRaku";
+            return vm;
+        }
+
+        [Fact]
+        public void RegistrationDerivesTheApplicationNumberAndRejectsAForeignKey()
+        {
+            var vm = NewVm();
+            vm.vsNum = "5A3C19F0";
+
+            Assert.NotEqual("", vm.appNo);
+            Assert.NotEqual(vm.vsNum, vm.appNo);
+            Assert.Equal("5A3C19F0", vm.lic.DcString(vm.appNo, vm.aName));
+
+            vm.licKey = vm.lic.EcString("AnotherApp", vm.vsNum);
+            Assert.False(vm.LicChk);
+            vm.licKey = "not a key";
+            Assert.False(vm.LicChk);
+        }
+    }
+}
