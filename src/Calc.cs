@@ -398,6 +398,7 @@ namespace SikiRaku
                 else if (j.mType == mType.Func)
                 {
                     bool sup = false;
+                    int funcStart = strF.Length;
                     if (j.mark.Tag != null)
                     {
                         if (j.Children.Count > 0)
@@ -498,10 +499,10 @@ namespace SikiRaku
                         }
                     }
                     // Only sin, cos and tan take an exponent written on the function name, as in
-                    // sin²x. The whole of strF built so far is wrapped, not only this function.
+                    // sin²x. Only this function's own text is wrapped.
                     if (sup && j.sup.Parent != null)
                     {
-                        strF = "(" + strF + ")^(" + j.sup.Summary + ")";
+                        strF = strF.Insert(funcStart, "(") + ")^(" + j.sup.Summary + ")";
                     }
                 }
             }

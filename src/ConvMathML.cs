@@ -337,11 +337,12 @@ namespace SikiRaku
                             }
                             else if (list2.Item(1).InnerText == "-")
                             {
-                                // For "-", a Compliment box is added in place of the Over box, yet
-                                // the Over box created above has already been added to ib.
+                                // For "-", a Compliment box takes the place of the Over box created
+                                // above.
                                 oBox op = new oBox(_vm, mType.Compliment, _vm.gestureType);
                                 op.mark.Text = "-";
                                 BuildFormulaStructuer(op.baseFormula, (XmlElement)list2.Item(0));
+                                ib.Children.Remove(ob);
                                 ib.Children.Add(op);
                             }
                             else
@@ -868,9 +869,6 @@ namespace SikiRaku
                     #region *** Compliment ***
                     else if (ob.mType == mType.Compliment)
                     {
-                        // RemoveAll clears everything already appended to this parent, including
-                        // earlier siblings and attributes, before the accent element is added.
-                        xP.RemoveAll();
                         XmlElement xp = xDoc.CreateElement("mml", "mover", uri);
                         xp.SetAttribute("accent", "true");
                         xP.AppendChild(xp);

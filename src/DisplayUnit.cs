@@ -90,12 +90,9 @@ namespace SikiRaku
 			double s;
 			if (s1 < s2) { s = s1; } else { s = s2; }
 
-			// When s is 1 no transform is assigned, so an earlier shrink stays in place once the
-			// formula fits again.
-			if (s != 1)
-			{
-				_f.LayoutTransform = new ScaleTransform(s, s);
-			}
+			// The scale is set whatever s is, so an earlier shrink is undone once the formula fits
+			// again.
+			_f.LayoutTransform = new ScaleTransform(s, s);
 
 			// DUの高さの半分 - 数式の高さの半分(高さ = 数式の高さ * s)
 			var topMargin = this.ActualHeight / 2 - _f.ActualHeight * s / 2;

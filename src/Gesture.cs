@@ -133,9 +133,8 @@ namespace SikiRaku
                     {
                         double angle = -1 * v.Y / v.X;
 
-                        // Here v.X == 0 goes to the left branch, while the starting scan treats it
-                        // as rightward.
-                        if (v.X > 0)
+                        // v.X == 0 goes to the right branch, as in the starting scan.
+                        if (v.X >= 0)
                         {
                             if (angle > 2)
                             {

@@ -639,7 +639,7 @@ namespace SikiRaku
                     // negative margins shrink the row width while positive spacing does not add to
                     // it.
                     if (t1 > 0) t1 = 0;
-                    if (t2 > 0) t1 = 0;
+                    if (t2 > 0) t2 = 0;
                     // Example: a child 40 wide at scale 0.6 with left margin -10 contributes 24 -
                     // 10 = 14. A result below zero is clamped to 0 so that a large negative margin
                     // cannot make the total width smaller.
