@@ -30,5 +30,22 @@ namespace SikiRaku.Tests
             vm.licKey = "not a key";
             Assert.False(vm.LicChk);
         }
+
+        [Fact]
+        public void TitleSuffixFollowsLicenceEditionAndDaysUsed()
+        {
+            var vm = NewVm();
+            vm.edition = CmnValue.Edition.Trial;
+            vm.daysUsed = 12.7;
+            Assert.Equal("trial 18days left", vm.GetTextAddTitle());
+            vm.daysUsed = 30;
+            Assert.Equal(" Free", vm.GetTextAddTitle());
+            vm.edition = CmnValue.Edition.Free;
+            Assert.Equal("_", vm.GetTextAddTitle());
+            vm.daysUsed = 1;
+            Assert.Equal("..", vm.GetTextAddTitle());
+            vm.LicChk = true;
+            Assert.Equal(".", vm.GetTextAddTitle());
+        }
     }
 }
