@@ -1164,12 +1164,12 @@ namespace SikiRaku
 			else if (key == "z" || key == "Z")
 			{
 				var isKeyDown = Keyboard.IsKeyDown(Key.LeftCtrl);
-				_vm.undoBuf.Undo();
+				if (isKeyDown) _vm.undoBuf.Undo();
 			}
 			else if (key == "y" || key == "Y")
 			{
 				var isKeyDown = Keyboard.IsKeyDown(Key.LeftCtrl);
-				_vm.undoBuf.Redo();
+				if (isKeyDown) _vm.undoBuf.Redo();
 			}
 		}
     }
