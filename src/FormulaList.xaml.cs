@@ -21,7 +21,8 @@ namespace SikiRaku
 
         /// <summary>
         /// The index of the active formula. Setting another index than the view model's makes that
-        /// formula active and shows a copy of it; the view model's own change reloads nothing.
+        /// formula active and shows a copy of it; the view model's own change (it calls back here
+        /// with its new index) shows the list's entry itself.
         /// </summary>
         public int ActiveFormulaIndex
         {
@@ -33,6 +34,8 @@ namespace SikiRaku
                     _vm.ActiveFormula = value;
                     _vm.F = _vm.formulas[value].Clone();
                 }
+                else if (value < _vm.formulas.Count)
+                    _vm.F = _vm.formulas[value];
                 FormulaListView.SelectedIndex = value;
             }
         }
@@ -61,11 +64,14 @@ namespace SikiRaku
 
         private void FormulaListView_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            // The click has already selected the entry; undo steps belong to the formula left.
-            if (FormulaListView.SelectedIndex > -1 && FormulaListView.SelectedIndex != _vm.ActiveFormula)
+            // The click has already selected the entry; the formula left is saved first (which
+            // redraws the list and resets the selection) and its undo steps are dropped.
+            int index = FormulaListView.SelectedIndex;
+            if (index > -1 && index != _vm.ActiveFormula)
             {
+                _vm.SaveFormula();
                 _vm.undoBuf.Clear();
-                ActiveFormulaIndex = FormulaListView.SelectedIndex;
+                ActiveFormulaIndex = index;
             }
         }
     }

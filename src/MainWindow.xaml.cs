@@ -839,12 +839,16 @@ namespace SikiRaku
 
         public void NextFormulaByFormulaIndex(Object sender, EventArgs e)
         {
+            // An empty formula is removed; the one that followed it takes its index and is shown.
+            _vm.undoBuf.Clear();
             if (_vm.formulas[_vm.ActiveFormula].Summary == "")
             {              
                 _vm.formulas.RemoveAt(_vm.ActiveFormula);              
+                _vm.F = _vm.formulas[_vm.ActiveFormula].Clone();
+                _fl.DispFormulaList();
             }
-            _vm.undoBuf.Clear();
-            this._fl.ActiveFormulaIndex++;
+            else
+                this._fl.ActiveFormulaIndex++;
             AnimationNextFormula_2();
         }
         //-------------------------------------------------------------------

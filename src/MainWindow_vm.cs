@@ -349,10 +349,13 @@ namespace SikiRaku
         /// <summary>一つ後の数式へ移動</summary>
         public void MoveNextFormula()
         {
-            // Moving past the last formula starts a new one instead of moving.
+            // Moving past the last formula starts a new one instead of moving, as the New key does:
+            // the formula left is saved and its undo steps are dropped.
             if (this.ActiveFormula == this.formulas.Count - 1)
             {
+                this.SaveFormula();
                 this.NewFormula();
+                this.undoBuf.Clear();
             }
             else if (this.ActiveFormula < this.formulas.Count - 1)
             {
