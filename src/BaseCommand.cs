@@ -734,16 +734,16 @@ namespace SikiRaku
 
                     if (keyStr == "Del")
                     {
-                        // Del at the end of the text moves to the next item. If the box left
-                        // behind is empty, it is removed, along with its enclosing oBox when that
-                        // oBox is now empty. If the move entered a different oBox, that oBox is
+                        // Del at the end of the text moves to the next item. If the caret moved
+                        // and the box left behind is empty, it is removed, along with its
+                        // enclosing oBox when that oBox is now empty. If the move entered a different oBox, that oBox is
                         // removed and focus returns to the original box.
                         if (SelectionStart == FocusedAreaTextLength)
                         {
                             SimpleFormula orgSF = _vm.FocusedSF;
                             oBox ob = orgSF.GetOBox();
                             _vm.Du_MoveNext(_vm.FocusedSF);
-                            if (orgSF.Text == String.Empty)
+                            if (orgSF.Text == String.Empty && _vm.FocusedSF != orgSF)
                             {
                                 iBox ibox = (iBox)orgSF.Parent;
                                 ibox.Children.Remove(orgSF);

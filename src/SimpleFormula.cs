@@ -187,12 +187,9 @@ namespace SikiRaku {
                 FontSize = this.FontSize,
                 IsSelected = this.IsSelected,
             };
-            // Sets IsActive on this source piece, not on the copy. The copy then takes the value
-            // on the next line.
-            if (this.IsFocused==true){
-                IsActive=true;
-            }
-            sf.IsActive = this.IsActive;
+            // The copy marks the piece that has the focus now. A piece that is not shown, such as
+            // one of a kept copy, hands its own mark on, so a copy of a copy keeps it.
+            sf.IsActive = this.IsFocused || (this.IsActive && !this.IsLoaded);
             sf.SelectionStart = this.SelectionStart;
             sf.SelectionLength = this.SelectionLength;
             return sf;

@@ -39,12 +39,14 @@ namespace SikiRaku
             public void Undo()
             {
                 _vm.UndoReplace(_before.Clone());
+                _vm.isEdited = true;
             }
 
             /// <summary>Shows a copy of the formula as it was after the edit.</summary>
             public void Redo()
             {
                 _vm.UndoReplace(_after.Clone());
+                _vm.isEdited = true;
             }
         }
     }
