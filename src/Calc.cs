@@ -95,20 +95,23 @@ namespace SikiRaku
             }
             strC = CulcByMicrosoftScriptControl(strF);
 
-            // Digits after the decimal point are cut off, not rounded, at CmnValue.DecimalDigits.
-            // For example, "3.14159265358979" with 8 digits gives p=1 and q=10, so the result is
-            // "3.14159265".
+            // Digits after the decimal point are cut off, not rounded, at CmnValue.DecimalDigits;
+            // an exponent is kept after them. For example, "3.14159265358979" with 8 digits gives
+            // p=1 and q=10, so the result is "3.14159265", and "3.33333333333333E-06" gives
+            // "3.33333333E-06".
             int p = strC.IndexOf(".");
+            int e = strC.IndexOf("E");
+            string exponent = (e > -1) ? strC.Substring(e) : "";
             if (p > -1)
             {
                 int q = p + 1 + CmnValue.DecimalDigits;
-                // Short results such as "2.5" would make q run past the end of the string, so q is
-                // clamped to the length.
-                if (q > strC.Length)
+                // Short results such as "2.5" would make q run past the digits, so q is clamped to
+                // where the digits end.
+                if (q > strC.Length - exponent.Length)
                 {
-                    q = strC.Length;
+                    q = strC.Length - exponent.Length;
                 }
-                strC = strC.Substring(0, q);
+                strC = strC.Substring(0, q) + exponent;
             }
 
             // A result of "True" comes from VBScript treating "=" as a comparison, so no answer is

@@ -453,7 +453,7 @@ namespace SikiRaku
                 // A COMException here, for example when another process holds the clipboard, is
                 // swallowed. In that case the clipboard keeps its earlier contents and the caller
                 // is not told.
-                System.Windows.Clipboard.SetData(DataFormats.Text, a);
+                System.Windows.Clipboard.SetData(DataFormats.UnicodeText, a);
             }
             catch (System.Runtime.InteropServices.COMException)
             {

@@ -12,7 +12,11 @@ namespace SikiRaku
     {
         public SendByMathML(MainWindow_vm vm, bool withEnter)
         {
+            // The window's own clipboard listener is stopped while the MathML is written, so the
+            // formula sent is not taken back in; MathML copied elsewhere is still taken.
+            NativeMethods.RemoveClipboardFormatListener(vm.source.Handle);
             vm.ml.ConvToMathMl(vm.F);
+            NativeMethods.AddClipboardFormatListener(vm.source.Handle);
             PasteToWord(withEnter);
         }
 
