@@ -231,7 +231,7 @@ namespace SikiRaku
                 {
                     if (_fs.OnClick)
                     {
-                        var p = e.GetPosition(_fs);
+                        var p = e.GetPosition(_fs.cv);
                         _fs.track.Add(p);
                     }
                 }
@@ -339,6 +339,11 @@ namespace SikiRaku
         {
             this.cv.Children.Clear();
             LoadFunctions();
+            // The new functions take this run's counts as they stand, so the Recent view keeps them.
+            for (int i = 0; i < Functions.Count; i++)
+            {
+                Functions[i].frequency = FrequencyOfFunctions[i];
+            }
             DispFunctions();
         }
 

@@ -174,6 +174,9 @@ namespace SikiRaku
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             NativeMethods.RemoveClipboardFormatListener(_vm.source.Handle);
+            // Owned windows close with this one in every state, so the program ends.
+            _fl.Owner = this;
+            _funcSel.Owner = this;
             if (this.WindowState == WindowState.Normal)
             {
                 if (Top < 0)
@@ -193,10 +196,12 @@ namespace SikiRaku
                 {
                     Properties.Settings.Default.fListBounds = new System.Drawing.Rectangle((int)_fl.Left, (int)_fl.Top, (int)_fl.Width, (int)_fl.Height);
                 }
-                Properties.Settings.Default.FrequencyOfFunctions = _funcSel.FrequencyOfFunctions;
+                // The counts exist only once the selector has been shown and loaded them.
+                if (_funcSel.FrequencyOfFunctions != null)
+                {
+                    Properties.Settings.Default.FrequencyOfFunctions = _funcSel.FrequencyOfFunctions;
+                }
 
-                _fl.Owner = this;
-                _funcSel.Owner = this;
                 int cnt = Properties.Settings.Default.Counter;
                 cnt++;
                 Properties.Settings.Default.Counter = cnt;
@@ -223,6 +228,13 @@ namespace SikiRaku
         private void Btn_Pined_Click(object sender, RoutedEventArgs e)
         {
             _vm.Pined = !_vm.Pined;
+        }
+        //-------------------------------------------------------------------
+        private void TitleGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            // The window has no title bar; DragMove sends SC_MOVE, which WndHookProc holds back
+            // while the window is pinned.
+            this.DragMove();
         }
         //-------------------------------------------------------------------
         private void Btn_Minimize_Click(object sender, RoutedEventArgs e)

@@ -84,6 +84,10 @@ namespace SikiRaku
 
         private void SaveSettings()
         {
+            // The licence key goes first: the culture setter redraws the title, which shows
+            // whether the licence is valid.
+            _vm.licKey = SikiRaku.Properties.Settings.Default.licKey = LicK.Text;
+
             if (Lang_JP.IsChecked == true)
             {
                 // The view model and the stored setting get the same value, so both agree the next
@@ -103,8 +107,6 @@ namespace SikiRaku
             {
                 _vm.gestureType = SikiRaku.Properties.Settings.Default.gestureType = "NF";
             }
-
-            _vm.licKey = SikiRaku.Properties.Settings.Default.licKey = LicK.Text;
         }
     }
 }
