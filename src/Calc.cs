@@ -340,7 +340,7 @@ namespace SikiRaku
                             // 1-2^3 だと、(1-2)^3 になるので
                             // べき乗の最初が単純文字列で、+-で始まっている場合は、
                             // 「+(」か、「-(」の形になるように文字列を動かす
-                            if (k == j.baseFormula.Children[0] && k.GetType() == typeof(SimpleFormula))
+                            if (k == j.baseFormula.Children[0] && k.GetType() == typeof(SimpleFormula) && ((SimpleFormula)k).Text != "")
                             {
                                 string sttr = ((SimpleFormula)k).Text;
                                 switch (sttr[0])
@@ -352,16 +352,20 @@ namespace SikiRaku
                                     case '/':
                                     case '÷':
                                         char sig = sttr[0];
-                                        string aft = sttr.Substring(1);
                                         // A leading operator is moved outside the parentheses. For
                                         // example, "-2" as the base yields "-((2)^(...))", so the
-                                        // sign stays outside the power.
-                                        strF += sig + "((" + aft;
+                                        // sign stays outside the power. The rest is converted as any
+                                        // text is (π, °), then its own copy of the sign is dropped.
+                                        strF += sig + "((";
+                                        int textStart = strF.Length;
+                                        FormulaStructurToString(k);
+                                        strF = strF.Remove(textStart, 1);
                                         continue;
                                 }
                             }
 
-                            strF += "((";
+                            // The parentheses are opened once, before the first child of the base.
+                            if (k == j.baseFormula.Children[0]) strF += "((";
                             FormulaStructurToString(k);
                         }
 
