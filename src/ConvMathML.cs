@@ -295,9 +295,8 @@ namespace SikiRaku
                                 ib.Children.Add(op);
                                 BuildFormulaStructuer(op.baseFormula, (XmlElement)list2.Item(0));
                                 BuildFormulaStructuer(op.sub, (XmlElement)list2.Item(1));
-                                // Later siblings also continue inside this Sub box's base, not
-                                // after it.
-                                ib = op.baseFormula;
+                                // Later siblings follow this Sub box in the same row; its base is
+                                // the msub's first child alone.
                             }
                         }
                     }
@@ -394,8 +393,6 @@ namespace SikiRaku
                             BuildFormulaStructuer(op.baseFormula, (XmlElement)list2.Item(0));
                             BuildFormulaStructuer(op.sub, (XmlElement)list2.Item(1));
                             BuildFormulaStructuer(op.sup, (XmlElement)list2.Item(2));
-
-                            ib = op.baseFormula;
                         }
                     }
                     #endregion
