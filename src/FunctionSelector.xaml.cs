@@ -182,14 +182,16 @@ namespace SikiRaku
                 }
                 else if (-1 < pos && pos < -0.75)
                 {
-                    // Fades from 0 at pos -1 to full at pos -0.75 using 255 * (0.25 + pos).
-                    // Example: pos -0.9 gives 255 * 0.1 ≈ 25.
-                    byte alpha = (byte)(255 * (1 + (-0.75 + pos) / 1));
+                    // Fades from 0 at pos -1 to full at pos -0.75 using 255 * (1 + (0.75 + pos) /
+                    // 0.25). Example: pos -0.9 gives 255 * 0.4 ≈ 102.
+                    byte alpha = (byte)(255 * (1 + (0.75 + pos) / 0.25));
                     this.OpacityMask = new SolidColorBrush(Color.FromArgb(alpha, (byte)0, (byte)0, (byte)0));
                     return;
                 }
-                else if (0 <= pos && pos <= _fs.FuncDispCnt)
+                else if (-0.75 <= pos && pos <= _fs.FuncDispCnt + 0.5)
                 {
+                    // Full between the two fade bands, so an item half a slot off either end, as
+                    // in the Recent view, is shown.
                     this.OpacityMask = new SolidColorBrush(Color.FromArgb((byte)255, (byte)0, (byte)0, (byte)0));
                     return;
                 }
@@ -545,6 +547,9 @@ namespace SikiRaku
 
             foreach (var f in Functions)
             {
+                // As in DispFunctions, the previous visibility and slot are kept for the animation.
+                f.isLatestVisible = f.isThisTimeVisible;
+                f.latestPos = f.ThisTimePos;
                 if (f.frequency > 0)
                 {
                     if (!f.isLayouted)
