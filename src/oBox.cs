@@ -39,7 +39,8 @@ namespace SikiRaku
             get { return _mType; }
             set
             {
-                if (_mType != value)
+                // The first set builds the parts even for Unset, the value the field starts with.
+                if (_mType != value || baseFormula == null)
                 {
                     oBoxInitialize(value);
                 }
@@ -117,9 +118,9 @@ namespace SikiRaku
                             }
                             else if (child.GetType() == typeof(oBox))
                             {
-                                // The first nested oBox met decides the result for the whole box.
-                                // Children after it, and any later slots, are not checked.
-                                return ((oBox)child).IsEmpty;
+                                // A nested oBox that holds text makes the whole box non-empty;
+                                // an empty one lets the check go on.
+                                if (!((oBox)child).IsEmpty) return false;
                             }
                         }
                     }
@@ -1048,8 +1049,8 @@ namespace SikiRaku
                             UIElementCollection mtc = ibox.Children;
 
                             // The element before the old index is tried first, then the one now
-                            // sitting at the old index + 1. If neither exists, a field is inserted
-                            // at the old index.
+                            // sitting at the old index. If neither exists, a field is inserted at
+                            // the old index.
                             if (0 < index)
                             {
                                 SimpleFormula sf = mtc[index - 1] as SimpleFormula;
@@ -1058,9 +1059,9 @@ namespace SikiRaku
                                     sf.Focus();
                                 }
                             }
-                            else if (index + 1 < mtc.Count)
+                            else if (index < mtc.Count)
                             {
-                                SimpleFormula sf = mtc[index + 1] as SimpleFormula;
+                                SimpleFormula sf = mtc[index] as SimpleFormula;
                                 if (sf != null)
                                 {
                                     sf.Focus();
