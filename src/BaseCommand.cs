@@ -367,7 +367,7 @@ namespace SikiRaku
                 // 入力欄に多項式を入力し、選択文字列を引数に与えることでその選択文字列を選択状態にする。
                 // 挿入したオブジェクト内を検索し、最初に現れる要素を選択状態にする。
 
-                SimpleFormula focusedItem = new SimpleFormula(_vm);
+                SimpleFormula focusedItem = null;
                 int return_selectStart = 0;
 
                 // Only matches inside SimpleFormula children of an iBox count. Among them, the one
@@ -404,8 +404,7 @@ namespace SikiRaku
                         }
                     }
                 }
-                // focusedItem starts as a fresh SimpleFormula, so this branch also runs when
-                // nothing matched. In that case the selection is applied to that unattached box.
+                // When nothing matched, focusedItem stays null and the focus stays where it is.
                 if (focusedItem != null)
                 {
                     focusedItem.SelectionStart = return_selectStart;
