@@ -10,6 +10,7 @@ namespace SikiRaku
     {
         MainWindow_vm _vm;
         string orgLicKey;
+        string orgCulture;
 
         public Settings(MainWindow_vm m)
         {
@@ -23,6 +24,8 @@ namespace SikiRaku
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            // Kept before the buttons below write _vm.culture, so Cancel can put it back.
+            orgCulture = _vm.culture;
             // Any culture other than "ja-JP" selects English, matching the "other" value that
             // SaveSettings stores.
             if (_vm.culture == "ja-JP")
@@ -44,7 +47,7 @@ namespace SikiRaku
         private void Lang_EN_Checked(object sender, RoutedEventArgs e)
         {
             // The view model changes as soon as the button is checked, before OK, so MultiLingual
-            // already returns the new language when the labels below are read.
+            // already returns the new language when the labels below are read; Cancel restores it.
             _vm.culture = "other";
             LangageChaged();
         }
@@ -79,6 +82,7 @@ namespace SikiRaku
 
         private void Btn_Cancel_Click(object sender, RoutedEventArgs e)
         {
+            _vm.culture = orgCulture;
             Close();
         }
 
