@@ -914,19 +914,27 @@ namespace SikiRaku
             {
                 case NativeMethods.WM.CLIPBOARDUPDATE:
                     {
-                        IDataObject iData = Clipboard.GetDataObject();
-                        // テキストが貼り付け可能
-                        if (iData.GetDataPresent(System.Windows.DataFormats.Text))
+                        // While another program still holds the clipboard open, reading it throws
+                        // COMException; that update is passed over.
+                        try
                         {
-                            string cData = (string)iData.GetData(System.Windows.DataFormats.UnicodeText);
-                            // コピー内容はMathMl
-                            if (cData.IndexOf(@"<mml:math") > -1)
+                            IDataObject iData = Clipboard.GetDataObject();
+                            // テキストが貼り付け可能
+                            if (iData.GetDataPresent(System.Windows.DataFormats.Text))
                             {
-                                if (_vm.DispMathMlString(cData))
+                                string cData = (string)iData.GetData(System.Windows.DataFormats.UnicodeText);
+                                // コピー内容はMathMl
+                                if (cData.IndexOf(@"<mml:math") > -1)
                                 {
-                                    _vm.isEdited = true;
+                                    if (_vm.DispMathMlString(cData))
+                                    {
+                                        _vm.isEdited = true;
+                                    }
                                 }
                             }
+                        }
+                        catch (COMException)
+                        {
                         }
                     }
                     break;
