@@ -70,7 +70,7 @@ namespace SikiRaku
             if (_vm.FocusedSF.SelectionStart == 0)
             {
                 // 選択カーソルがフォーミュラの先頭にありキャレットが先頭にあるときに指数を使えるものは三角関数しかない
-                oBox ocn = (oBox)_vm.FocusedSF.GetOBox();
+                oBox ocn = _vm.FocusedSF.GetOBox();
                 // At the very start of a box, only a sin/cos/tan oBox takes the exponent. Its sup
                 // area is cleared and given one empty SimpleFormula that gets focus.
                 if (ocn != null && ocn.isSinCosTan == true)
@@ -461,19 +461,19 @@ namespace SikiRaku
                 {
                     lv = lv + 1;
                 }
-                GetLevel((object)ob2.Parent);
+                GetLevel(ob2.Parent);
             }
             else
             if (o.GetType() == typeof(iBox))
             {
                 iBox ib = (iBox)o;
-                GetLevel((object)ib.Parent);
+                GetLevel(ib.Parent);
             }
             else
             if (o.GetType() == typeof(SimpleFormula))
             {
                 SimpleFormula sf = (SimpleFormula)o;
-                GetLevel((object)sf.Parent);
+                GetLevel(sf.Parent);
             }
         }
 
@@ -646,7 +646,7 @@ namespace SikiRaku
             int i = 0;
 
             ArrayList ItemBuf = new ArrayList();
-            iBox ib = (iBox)_vm.F;
+            iBox ib = _vm.F;
             MakeObjectArray(ib, ItemBuf);
             for (int idx = ItemBuf.Count - 1; idx > -1; idx--)
             {
@@ -654,7 +654,7 @@ namespace SikiRaku
                 if (ItemBuf[idx].GetType() == typeof(SimpleFormula))
                 {
                     SimpleFormula sf = (SimpleFormula)ItemBuf[idx];
-                    DependencyObject oembox = (DependencyObject)sf.Parent;
+                    DependencyObject oembox = sf.Parent;
                     if (oembox.GetType() == typeof(iBox))
                     {
                         iBox ib2 = (iBox)oembox;

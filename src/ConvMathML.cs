@@ -551,7 +551,7 @@ namespace SikiRaku
                             XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                             xp2.AppendChild(xp4);
 
-                            GetChildFormula((iBox)ob.baseFormula, xp4, xDoc);
+                            GetChildFormula(ob.baseFormula, xp4, xDoc);
                         }
                         else
                         {
@@ -579,7 +579,7 @@ namespace SikiRaku
                             XmlElement xp212 = xDoc.CreateElement("mml", "mrow", uri);
                             xp21.AppendChild(xp212);
 
-                            GetChildFormula((iBox)ob.baseFormula, xp212, xDoc);
+                            GetChildFormula(ob.baseFormula, xp212, xDoc);
                         }
                     }
                     #endregion
@@ -595,7 +595,7 @@ namespace SikiRaku
                         XmlElement xp2 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp2);
 
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
                     }
                     #endregion
 
@@ -649,11 +649,11 @@ namespace SikiRaku
 
                         XmlElement xp2 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp2);
-                        GetChildFormula((iBox)ob.numerator, xp2, xDoc);
+                        GetChildFormula(ob.numerator, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.denominator, xp3, xDoc);
+                        GetChildFormula(ob.denominator, xp3, xDoc);
                     }
                     #endregion
 
@@ -663,7 +663,7 @@ namespace SikiRaku
                         XmlElement xp = xDoc.CreateElement("mml", "msqrt", uri);
                         xP.AppendChild(xp);
 
-                        GetChildFormula((iBox)ob.baseFormula, xp, xDoc);
+                        GetChildFormula(ob.baseFormula, xp, xDoc);
                     }
                     #endregion
 
@@ -675,11 +675,11 @@ namespace SikiRaku
 
                         XmlElement xp2 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp2);
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.root, xp3, xDoc);
+                        GetChildFormula(ob.root, xp3, xDoc);
                     }
                     #endregion
 
@@ -691,11 +691,11 @@ namespace SikiRaku
 
                         XmlElement xp2 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp2);
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.sup, xp3, xDoc);
+                        GetChildFormula(ob.sup, xp3, xDoc);
                     }
                     #endregion
 
@@ -713,14 +713,14 @@ namespace SikiRaku
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.sub, xp3, xDoc);
+                        GetChildFormula(ob.sub, xp3, xDoc);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         // The log argument is written as a sibling after the msub, not inside it.
                         // Reimport relies on this: the msub branch redirects later siblings into
                         // the argument.
                         xP.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.baseFormula, xp4, xDoc);
+                        GetChildFormula(ob.baseFormula, xp4, xDoc);
                     }
                     #endregion
 
@@ -732,11 +732,11 @@ namespace SikiRaku
 
                         XmlElement xp2 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp2);
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.sub, xp3, xDoc);
+                        GetChildFormula(ob.sub, xp3, xDoc);
                     }
                     #endregion
 
@@ -754,17 +754,17 @@ namespace SikiRaku
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.under, xp3, xDoc);
+                        GetChildFormula(ob.under, xp3, xDoc);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.over, xp4, xDoc);
+                        GetChildFormula(ob.over, xp4, xDoc);
 
                         XmlElement xp5 = xDoc.CreateElement("mml", "mrow", uri);
                         xP.AppendChild(xp5);
                         // The integrand or operand goes after the munderover element as a sibling,
                         // in the same way as the log argument.
-                        GetChildFormula((iBox)ob.baseFormula, xp5, xDoc);
+                        GetChildFormula(ob.baseFormula, xp5, xDoc);
                     }
                     #endregion
 
@@ -782,11 +782,11 @@ namespace SikiRaku
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.under, xp3, xDoc);
+                        GetChildFormula(ob.under, xp3, xDoc);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         xP.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.baseFormula, xp4, xDoc);
+                        GetChildFormula(ob.baseFormula, xp4, xDoc);
                     }
                     #endregion
 
@@ -809,11 +809,11 @@ namespace SikiRaku
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.baseFormula, xp3, xDoc);
+                        GetChildFormula(ob.baseFormula, xp3, xDoc);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.over, xp4, xDoc);
+                        GetChildFormula(ob.over, xp4, xDoc);
                     }
                     #endregion
 
@@ -831,15 +831,15 @@ namespace SikiRaku
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.sub, xp3, xDoc);
+                        GetChildFormula(ob.sub, xp3, xDoc);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.sup, xp4, xDoc);
+                        GetChildFormula(ob.sup, xp4, xDoc);
 
                         XmlElement xp5 = xDoc.CreateElement("mml", "mrow", uri);
                         xP.AppendChild(xp5);
-                        GetChildFormula((iBox)ob.baseFormula, xp5, xDoc);
+                        GetChildFormula(ob.baseFormula, xp5, xDoc);
                     }
                     #endregion
 
@@ -851,15 +851,15 @@ namespace SikiRaku
 
                         XmlElement xp2 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp2);
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp3);
-                        GetChildFormula((iBox)ob.sub, xp3, xDoc);
+                        GetChildFormula(ob.sub, xp3, xDoc);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.sup, xp4, xDoc);
+                        GetChildFormula(ob.sup, xp4, xDoc);
                     }
                     #endregion
 
@@ -874,7 +874,7 @@ namespace SikiRaku
                         xp.AppendChild(xp2);
                         // The base content is written inside an mi element, so a multi-character
                         // base produces nested token elements.
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mo", uri);
                         xp3.InnerText = ob.mark_Text;
@@ -893,18 +893,18 @@ namespace SikiRaku
                         // The base goes inside an mi, then mprescripts, then the subscript and
                         // superscript rows. This is the four-child order that the mmultiscripts
                         // branch above reads.
-                        GetChildFormula((iBox)ob.baseFormula, xp2, xDoc);
+                        GetChildFormula(ob.baseFormula, xp2, xDoc);
 
                         XmlElement xp3 = xDoc.CreateElement("mml", "mprescripts", uri);
                         xp.AppendChild(xp3);
 
                         XmlElement xp4 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp4);
-                        GetChildFormula((iBox)ob.sub, xp4, xDoc);
+                        GetChildFormula(ob.sub, xp4, xDoc);
 
                         XmlElement xp5 = xDoc.CreateElement("mml", "mrow", uri);
                         xp.AppendChild(xp5);
-                        GetChildFormula((iBox)ob.sup, xp5, xDoc);
+                        GetChildFormula(ob.sup, xp5, xDoc);
                     }
                     #endregion
 

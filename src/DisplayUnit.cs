@@ -323,7 +323,7 @@ namespace SikiRaku
 
 		public void GetNearestTextBox(Point p, object parent)
 		{
-			var children = (UIElementCollection)null;
+			UIElementCollection children = null;
 			var parentTypeName = parent.GetType().Name;
 			if (parentTypeName == "oBox")
 			{

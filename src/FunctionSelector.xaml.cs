@@ -177,7 +177,7 @@ namespace SikiRaku
                 double pos = this.Order+_fs.orderOffset;
                 if (pos < -1)
                 {
-                    this.OpacityMask = new SolidColorBrush(Color.FromArgb((byte)0, (byte)0, (byte)0, (byte)0));
+                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
                     return;
                 }
                 else if (-1 < pos && pos < -0.75)
@@ -185,14 +185,14 @@ namespace SikiRaku
                     // Fades from 0 at pos -1 to full at pos -0.75 using 255 * (1 + (0.75 + pos) /
                     // 0.25). Example: pos -0.9 gives 255 * 0.4 ≈ 102.
                     byte alpha = (byte)(255 * (1 + (0.75 + pos) / 0.25));
-                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(alpha, (byte)0, (byte)0, (byte)0));
+                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(alpha, 0, 0, 0));
                     return;
                 }
                 else if (-0.75 <= pos && pos <= _fs.FuncDispCnt + 0.5)
                 {
                     // Full between the two fade bands, so an item half a slot off either end, as
                     // in the Recent view, is shown.
-                    this.OpacityMask = new SolidColorBrush(Color.FromArgb((byte)255, (byte)0, (byte)0, (byte)0));
+                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
                     return;
                 }
                 else if (_fs.FuncDispCnt + 0.5 < pos && pos < _fs.FuncDispCnt + 1)
@@ -201,12 +201,12 @@ namespace SikiRaku
                     // (FuncDispCnt + 0.5 - pos)). Example: with 9 slots, pos 9.75 gives 255 * 0.75
                     // ≈ 191.
                     byte alpha = (byte)(255 * (1 + ((_fs.FuncDispCnt + 0.5) - pos) / 1));
-                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(alpha, (byte)0, (byte)0, (byte)0));
+                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(alpha, 0, 0, 0));
                     return;
                 }
                 else if (_fs.FuncDispCnt + 1 < pos)
                 {
-                    this.OpacityMask = new SolidColorBrush(Color.FromArgb((byte)0, (byte)0, (byte)0, (byte)0));
+                    this.OpacityMask = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
                     return;
                 }
             }
@@ -635,8 +635,8 @@ namespace SikiRaku
                     DoubleAnimation kf = new DoubleAnimation();
                     Storyboard.SetTarget(kf, f);
                     Storyboard.SetTargetProperty(kf, new PropertyPath("Order"));
-                    kf.From = (double)f.latestPos;
-                    kf.To = (double)f.ThisTimePos;
+                    kf.From = f.latestPos;
+                    kf.To = f.ThisTimePos;
                     // When the menu is opened from the main window, the move waits 0.3 s and the
                     // fades 0.1 s.
                     if (OparationFromMainWindow)
@@ -653,7 +653,7 @@ namespace SikiRaku
                     DoubleAnimation kf = new DoubleAnimation();
                     Storyboard.SetTarget(kf, f);
                     Storyboard.SetTargetProperty(kf, new PropertyPath("Opacity"));
-                    kf.To = (double)1;
+                    kf.To = 1;
                     if (OparationFromMainWindow)
                     {
                         kf.BeginTime = TimeSpan.FromSeconds(0.1);
@@ -670,7 +670,7 @@ namespace SikiRaku
                     Storyboard.SetTarget(kf, f);
                     Storyboard.SetTargetProperty(kf, new PropertyPath("Opacity"));
                     kf.From = 1;
-                    kf.To = (double)0;
+                    kf.To = 0;
                     if (OparationFromMainWindow)
                     {
                         kf.BeginTime = TimeSpan.FromSeconds(0.1);
@@ -755,7 +755,7 @@ namespace SikiRaku
                 }
                 else
                 {
-                    Arc.Fill = new  SolidColorBrush(Color.FromArgb((byte)255, (byte)86, (byte)86, (byte)86));
+                    Arc.Fill = new  SolidColorBrush(Color.FromArgb(255, 86, 86, 86));
                 }
                 AnimationLockBolt();
             }

@@ -980,7 +980,7 @@ namespace SikiRaku
             StringBuilder buf = new StringBuilder(100);
             var h = NativeMethods.GetForegroundWindow(); // hウィンドウハンドル
             // 最前面から依次走査
-            for (; h != IntPtr.Zero; h = NativeMethods.GetWindow(h, (uint)2))//GW_HWNDNEXT)
+            for (; h != IntPtr.Zero; h = NativeMethods.GetWindow(h, 2))//GW_HWNDNEXT)
             {
                 if (NativeMethods.IsWindowVisible(h) == false) continue; // ウィンドウが非表示なら無視
                 if (h == new WindowInteropHelper(this._funcSel).Handle) return false;
