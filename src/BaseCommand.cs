@@ -318,7 +318,6 @@ namespace SikiRaku
                 {
                     // _vm.FocusedSF.SelectionLength == 0
                     // フォーミュラ・ボックスの任意の位置にカーソルがあるとき
-                    SimpleFormula sf = new SimpleFormula(_vm);
                     chkAndInsertVoidSF(parent, ref pos);    // 任意のオブジェクトの前に配置しようとしたときにその前が SimpleFormula ではないとき新規に SimpleFormula を配置する
                     parent.Children.Insert(pos, oB);
                 }
@@ -327,7 +326,6 @@ namespace SikiRaku
             if (selStart == abcTextLength && abcTextLength > 0)
             {
                 // 選択カーソルが末尾にあるとき
-                SimpleFormula sf = new SimpleFormula(_vm);
                 parent.Children.Insert(pos + 1, oB);
             }
             else
@@ -729,7 +727,6 @@ namespace SikiRaku
                 {
                     int FocusedAreaTextLength = _vm.FocusedSF.Text.Length;
                     int SelectionStart = _vm.FocusedSF.SelectionStart;
-                    int SelectionLength = _vm.FocusedSF.SelectionLength;
 
                     if (keyStr == "Del")
                     {

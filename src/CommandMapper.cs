@@ -964,7 +964,6 @@ namespace SikiRaku
 				//UndoBufferにバッファ登録 
 				UndoReg.AddCmd uc = new UndoReg.AddCmd(_vm, _vm.F, _vm.bc.SendKeySpecial,Key.F5);
 				_vm.undoBuf.Do(uc);
-				SimpleFormula sf = _vm.FocusedSF;
 				//UndoBufferにバッファ登録 
 				UndoReg.AddCmd ucd = new UndoReg.AddCmd(_vm, _vm.F, _vm.bc.AddFunction, self);
 				_vm.undoBuf.Do(ucd);

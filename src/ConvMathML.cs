@@ -610,10 +610,8 @@ namespace SikiRaku
                             XmlElement xp2 = xDoc.CreateElement("mml", "mtr", uri);
                             xp.AppendChild(xp2);
 
-                            iBox di = v;
-
                             bool flg = true;
-                            foreach (var c2 in di.Children)
+                            foreach (var c2 in v.Children)
                             {
                                 if (c2.GetType() == typeof(oBox))
                                 {
@@ -631,11 +629,11 @@ namespace SikiRaku
                             {
                                 XmlElement xp3 = xDoc.CreateElement("mml", "mrow", uri);
                                 xp2.AppendChild(xp3);
-                                GetChildFormula(di, xp3, xDoc);
+                                GetChildFormula(v, xp3, xDoc);
                             }
                             else
                             {
-                                GetChildFormula(di, xp2, xDoc);
+                                GetChildFormula(v, xp2, xDoc);
                             }
                         }
                     }

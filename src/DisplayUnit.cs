@@ -450,7 +450,6 @@ namespace SikiRaku
 						if (role == "cell_Left" || role == "cell_Right" || role == "cell_Center" || role == "cell_Top" || role == "cell_Bottom")
 						{
 							var oboxParent = (oBox)parent.Parent;
-							var oboxIndex = oboxParent.Children.IndexOf(parent);
 							var oBoxnextNeighbor = GetNeighbor(parent, direction);
 
 							if (oBoxnextNeighbor == null)
@@ -542,7 +541,6 @@ namespace SikiRaku
 			}
 			else
 			{
-				var par = elm.Parent as FrameworkElement;
 				int currentIndex = children.IndexOf(elm);
 				if (currentIndex > -1)
 				{

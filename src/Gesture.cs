@@ -46,7 +46,6 @@ namespace SikiRaku
                 // リストを最初からスキャンして、初めて判定できたものを
                 // 開始方向として記録する
                 string stdCrv = string.Empty;
-                string prvCrv = string.Empty;
                 string folCrv = string.Empty;
 
                 foreach (Point p in _track)

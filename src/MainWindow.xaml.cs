@@ -124,10 +124,7 @@ namespace SikiRaku
             uint dpiY;
             NativeMethods.GetDpiForMonitor(monitor, NativeMethods.MonitorDpiType.MDT_EFFECTIVE_DPI, out dpiX, out dpiY);
 
-            double oldXScale = dpiX / 96.0;
             double oldYScale = dpiY / 96.0;
-
-            double newWidth = Math.Round(Width * oldXScale);
 
             int height = (int)Math.Round(Height * oldYScale);
 
@@ -896,9 +893,6 @@ namespace SikiRaku
         {
             base.OnSourceInitialized(e);
 
-            WindowInteropHelper windowInteropHelper = new WindowInteropHelper(this);
-            var hwnd = windowInteropHelper.Handle;
-
             var src = System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
             if (src != null)
             {
@@ -977,7 +971,6 @@ namespace SikiRaku
         //-------------------------------------------------------------------
         public bool IsFormuraListOverFS()
         {
-            StringBuilder buf = new StringBuilder(100);
             var h = NativeMethods.GetForegroundWindow(); // hウィンドウハンドル
             // 最前面から依次走査
             for (; h != IntPtr.Zero; h = NativeMethods.GetWindow(h, 2))//GW_HWNDNEXT)

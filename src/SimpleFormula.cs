@@ -177,8 +177,7 @@ namespace SikiRaku {
                 typeface,
                 fontSize,
                 Brushes.White);
-            var s = new Size(formattedText.Width, formattedText.Height);
-            return s;
+            return new Size(formattedText.Width, formattedText.Height);
         }
 
         public SimpleFormula Clone() {

@@ -81,9 +81,8 @@ namespace SikiRaku
                 foreach (iBox item in _mtr)
                 {
                     if (item == null) continue;
-                    var ib = item;
-                    ib.indexAmongObox = index++;
-                    this.Children.Add(ib);
+                    item.indexAmongObox = index++;
+                    this.Children.Add(item);
                 }
             }
         }
