@@ -458,7 +458,7 @@ namespace SikiRaku
 
                 int x1 = (int)(point.X / (this.MacroGrid.ActualWidth / this.MacroGrid.Columns));
                 int y1 = (int)(point.Y / (this.MacroGrid.ActualHeight / this.MacroGrid.Rows));
-                int nth = x1 + y1 * 3;
+                int nth = x1 + y1 * this.MacroGrid.Columns;
                 if (nth > this.macros.Count - 1)
                 {
                     return;
