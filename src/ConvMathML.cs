@@ -522,8 +522,8 @@ namespace SikiRaku
 
                             // The argument boxes of an inverse function are written directly after
                             // the msup into the same parent, not wrapped in an mrow. On reimport
-                            // they become following siblings, and line 234 routes those back into
-                            // the argument.
+                            // they become following siblings, and the msup import routes those back
+                            // into the argument.
                             foreach (var column in ob.Children)
                             {
                                 if (column.GetType().Name == "iBox")
