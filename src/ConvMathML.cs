@@ -102,14 +102,14 @@ namespace SikiRaku
                         }
                         else
                         {
-                            object str = ib.Children[ib.Children.Count - 1];
+                            object lastChild = ib.Children[ib.Children.Count - 1];
                             // The exact type check means consecutive token elements are merged
                             // into the preceding SimpleFormula. For example, mn 2, mi x, mo +
                             // become one SimpleFormula "2x+". Any other last child starts a new
                             // SimpleFormula.
-                            if (str.GetType() == typeof(SimpleFormula))
+                            if (lastChild.GetType() == typeof(SimpleFormula))
                             {
-                                (str as SimpleFormula).Text += node.InnerText;
+                                (lastChild as SimpleFormula).Text += node.InnerText;
                             }
                             else
                             {
