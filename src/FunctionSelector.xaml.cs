@@ -200,7 +200,7 @@ namespace SikiRaku
                     // Fades out across the band past FuncDispCnt + 0.5 using 255 * (1 +
                     // (FuncDispCnt + 0.5 - pos)). Example: with 9 slots, pos 9.75 gives 255 * 0.75
                     // ≈ 191.
-                    byte alpha = (byte)(255 * (1 + ((_fs.FuncDispCnt + 0.5) - pos) / 1));
+                    byte alpha = (byte)(255 * (1 + ((_fs.FuncDispCnt + 0.5) - pos)));
                     this.OpacityMask = new SolidColorBrush(Color.FromArgb(alpha, 0, 0, 0));
                     return;
                 }
@@ -261,13 +261,13 @@ namespace SikiRaku
                     // group's own header) goes up one level.
                     int tag = int.Parse(function.Tag.ToString());
                     if (_fs.Level > 0 && _fs.ParentID== tag){
-                        _fs.Level = --_fs.Level;
+                        _fs.Level--;
                         // Functions is indexed by id here, which relies on ids matching list
                         // positions after DispFunctions sorts by id.
                         _fs.ParentID = _fs.Functions[tag].parent;
                         _fs.DispFunctions();
                     }else if (function.value =="Group"){
-                         _fs.Level = ++_fs.Level;
+                         _fs.Level++;
                         _fs.ParentID = tag;
 
                         // DispFunctions runs before the offset is set, so the new level is laid
@@ -276,8 +276,7 @@ namespace SikiRaku
                         _fs.DispFunctions();
                         _fs.orderOffset = function.ThisTimePos - 0.5;
                     }else{
-                        var guester = _fs._vm.gst;
-						string gestureDirection = guester.GetGesture(_fs.BeforMovePos, e.GetPosition(_fs.cv), _fs.track);
+						string gestureDirection = _fs._vm.gst.GetGesture(_fs.BeforMovePos, e.GetPosition(_fs.cv), _fs.track);
 
                         var returnDecesion = new selectedFunction();
                         returnDecesion.value = function.value;
@@ -305,7 +304,7 @@ namespace SikiRaku
 
                 // Resetting to (0, 0) marks the next move as the start of a new drag, so no angle
                 // is added from the previous one.
-                _fs.LatestMousePos = new Point(0, 0); ;
+                _fs.LatestMousePos = new Point(0, 0);
             }
         }
 

@@ -253,8 +253,8 @@ namespace SikiRaku
                 {
                     LayoutMacro();
                 }
-                this.MacroGrid.Visibility = Visibility.Visible; ;
-                this.MacroRect.Visibility = Visibility.Visible; ;
+                this.MacroGrid.Visibility = Visibility.Visible;
+                this.MacroRect.Visibility = Visibility.Visible;
                 this.MsgGrid.Visibility = Visibility.Hidden;
 
                 //スライドアップ                
