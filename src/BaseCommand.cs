@@ -732,8 +732,9 @@ namespace SikiRaku
                     {
                         // Del at the end of the text moves to the next item. If the caret moved
                         // and the box left behind is empty, it is removed, along with its
-                        // enclosing oBox when that oBox is now empty. If the move entered a different oBox, that oBox is
-                        // removed and focus returns to the original box.
+                        // enclosing oBox when that oBox is now empty. If the move entered a
+                        // different oBox, that oBox is removed and focus returns to the original
+                        // box.
                         if (SelectionStart == FocusedAreaTextLength)
                         {
                             SimpleFormula orgSF = _vm.FocusedSF;
